@@ -10,7 +10,7 @@ using VCardVcfViewer.Views;
 
 namespace VCardVcfViewer;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     /// <summary>
     /// Startup is async void so the licence check can be awaited; the main window only appears

@@ -67,8 +67,8 @@ public partial class ThemedMessageDialog : Window
     private static bool? Show(string message, string title, bool confirmation, bool destructive, bool error, string? folderPath = null)
     {
         var dialog = new ThemedMessageDialog(message, title, confirmation, destructive, error, folderPath);
-        var owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)
-            ?? Application.Current?.MainWindow;
+        var owner = System.Windows.Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)
+            ?? System.Windows.Application.Current?.MainWindow;
         // Owner is assigned only when it is a different window, since a window cannot own itself.
         if (owner is not null && !ReferenceEquals(owner, dialog)) dialog.Owner = owner;
         return dialog.ShowDialog();
