@@ -70,7 +70,7 @@ public class SettingsAndLicenseTests : TempFolder
         Assert.False(license.IsActivated);
     }
 
-    private static string FreeAddress()
+    internal static string FreeAddress()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -112,7 +112,7 @@ public class VCardReaderTests : TempFolder
         Assert.StartsWith("The selected vCard file is empty", empty.Message);
     }
 
-    private static byte[] Zip(string text, string password, int aesKeySize)
+    internal static byte[] Zip(string text, string password, int aesKeySize)
     {
         var memory = new MemoryStream();
         using (var zip = new ZipOutputStream(memory) { Password = password })
