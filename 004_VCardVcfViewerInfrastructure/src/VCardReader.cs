@@ -161,7 +161,7 @@ namespace VCardVcfViewer.Infrastructure
                     current.Add(line);
                     continue;
                 }
-                if (!string.IsNullOrWhiteSpace(line)) loose.Add(line);
+                loose.Add(line);
             }
 
             Flush(blocks, ref current);
@@ -432,17 +432,17 @@ namespace VCardVcfViewer.Infrastructure
                 case "LASTNAME": case "SURNAME": return "X-FAMILYNAME";
                 case "FIRSTNAME": case "GIVENNAME": return "X-GIVENNAME";
                 case "CELL": case "PHONENUMBER": case "PHONE": case "MOBILE": case "FAX": return "TEL";
-                case "MAIL": case "EMAILADDRESS": return "EMAIL";
+                case "MAIL": case "EMAIL": case "EMAILADDRESS": return "EMAIL";
                 case "COMPANY": case "ORGANISATION": case "ORGANIZATION": return "ORG";
                 case "JOBTITLE": case "POSITION": return "TITLE";
                 case "ADDRESS": return "ADR";
                 case "HOMEPAGE": case "WEBSITE": case "WEB": return "URL";
                 case "BIRTHDAY": case "DOB": return "BDAY";
                 case "COMMENTS": case "COMMENT": case "NOTES": return "NOTE";
-                // Unrecognised names are kept as their upper-cased, separator-stripped form, and
-                // an empty name becomes X-UNKNOWN. This lets ParseProperty's default branch store
-                // them as extra properties.
-                default: return string.IsNullOrWhiteSpace(key) ? "X-UNKNOWN" : key;
+                // Unrecognised names are kept upper-cased with spaces and underscores removed but
+                // hyphens kept, so X- names stay valid, and an empty name becomes X-UNKNOWN. This
+                // lets ParseProperty's default branch store them as extra properties.
+                default: return string.IsNullOrWhiteSpace(key) ? "X-UNKNOWN" : Regex.Replace(label, @"[\s_]", "").ToUpperInvariant();
             }
         }
         private static bool KnownLabel(string label) { string canonical = Canonical(label); return new[] { "FN", "N", "TEL", "EMAIL", "ORG", "TITLE", "ADR", "URL", "BDAY", "NOTE", "VERSION" }.Contains(canonical); }
@@ -452,7 +452,7 @@ namespace VCardVcfViewer.Infrastructure
             int colon = FindColon(line); if (colon <= 0) return;
             string[] parts = SplitParameters(line.Substring(0, colon));
             string name = parts[0]; int dot = name.LastIndexOf('.'); if (dot >= 0) name = name.Substring(dot + 1); name = name.ToUpperInvariant();
-            string[] ps = parts.Skip(1).ToArray(); string value = Decode(line.Substring(colon + 1), Param(ps, "CHARSET"), Param(ps, "ENCODING")); string type = Types(ps);
+            string[] ps = parts.Skip(1).ToArray(); string value = Decode(line.Substring(colon + 1), Param(ps, "CHARSET"), Param(ps, "ENCODING") ?? ps.FirstOrDefault(p => p.Trim().Equals("QUOTED-PRINTABLE", StringComparison.OrdinalIgnoreCase))); string type = Types(ps);
             switch (name)
             {
                 case "VERSION": c.Version = value.Trim(); break;
@@ -555,10 +555,10 @@ namespace VCardVcfViewer.Infrastructure
         private static string StripPrefix(string value, string prefix) { return value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? value.Substring(prefix.Length) : value; }
         private static string NoWhitespace(string value) { return new string((value ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray()); }
         /// <summary>
-        /// Backslash escapes are replaced in sequence, so "\\\\n" becomes a newline instead of a
-        /// literal backslash followed by n.
+        /// Backslash escapes are replaced in one left-to-right pass, so "\\\\n" becomes a literal
+        /// backslash followed by n, not a newline.
         /// </summary>
-        private static string Unescape(string value) { return (value ?? "").Replace("\\n", "\n").Replace("\\N", "\n").Replace("\\,", ",").Replace("\\;", ";").Replace("\\:", ":").Replace("\\\\", "\\"); }
+        private static string Unescape(string value) { return Regex.Replace(value ?? "", @"\\([nN,;:\\])", m => m.Groups[1].Value == "n" || m.Groups[1].Value == "N" ? "\n" : m.Groups[1].Value); }
 
         private sealed class ReadOutcome
         {

@@ -59,6 +59,9 @@ public class VCardReaderTests : TempFolder
         Assert.Contains("recovered malformed or unstructured contact properties", message);
         Assert.Contains("supplied a missing or invalid vCard version", message);
         Assert.Contains("Recovered 2 contacts", message);
+
+        var unnamed = await reader.ReadAsync(Write("unnamed.vcf", "ann@example.com\n+44 20 7946 0000\n\nbob@example.com\n"), CancellationToken.None);
+        Assert.Equal(new[] { "ann@example.com", "bob@example.com" }, unnamed.Select(c => c.DisplayName));
     }
 
     [Fact]
