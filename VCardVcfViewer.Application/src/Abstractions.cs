@@ -5,7 +5,7 @@ using VCardVcfViewer.Domain;
 
 namespace VCardVcfViewer.Application;
 
-#region PATTERN:FACADE Application-facing service contracts
+#region Application-facing service contracts
 public interface IVCardReader
 {
     Task<IReadOnlyList<ContactRecord>> ReadAsync(string filePath, CancellationToken cancellationToken);
@@ -40,7 +40,7 @@ public sealed class VCardRecoveryReport
     public string Message { get; }
 }
 
-// PATTERN:FACADE Stable exception/result surface for desktop use cases.
+// Stable exception/result surface for desktop use cases.
 public sealed class ProtectedVCardException : System.IO.IOException
 {
     /// <summary>
@@ -75,7 +75,7 @@ public interface ILicenseService
     Task ActivateAsync(string key, CancellationToken cancellationToken);
 }
 
-// PATTERN:FACADE Narrow export surface for CSV/VCF exports.
+// Narrow export surface for CSV/VCF exports.
 public interface IContactExportService
 {
     Task ExportCsvAsync(IEnumerable<ContactRecord> contacts, string outputPath, CancellationToken cancellationToken);
