@@ -257,9 +257,9 @@ namespace VCardVcfViewer.Infrastructure
             }
             catch (ProtectedVCardException) { throw; }
             catch (OperationCanceledException) { throw; }
-            catch (ZipException mistake) { throw new ProtectedVCardException("ZIP", true, "The password is incorrect or the encrypted vCard container is damaged.", mistake); }
+            catch (ZipException ex) { throw new ProtectedVCardException("ZIP", true, "The password is incorrect or the encrypted vCard container is damaged.", ex); }
             catch (InvalidDataException) { throw; }
-            catch (Exception mistake) { throw new ProtectedVCardException("ZIP", true, "The encrypted vCard could not be opened. Check the password and file integrity.", mistake); }
+            catch (Exception ex) { throw new ProtectedVCardException("ZIP", true, "The encrypted vCard could not be opened. Check the password and file integrity.", ex); }
         }
 
         private static byte[] ReadBounded(Stream input, long maxBytes, long compressedBytes, CancellationToken token, string limitMessage)
@@ -445,7 +445,7 @@ namespace VCardVcfViewer.Infrastructure
                 default: return string.IsNullOrWhiteSpace(key) ? "X-UNKNOWN" : Regex.Replace(label, @"[\s_]", "").ToUpperInvariant();
             }
         }
-        private static bool KnownLabel(string label) { string canonical = Canonical(label); return new[] { "FN", "N", "TEL", "EMAIL", "ORG", "TITLE", "ADR", "URL", "BDAY", "NOTE", "VERSION" }.Contains(canonical); }
+        private static bool KnownLabel(string label) { return new[] { "FN", "N", "TEL", "EMAIL", "ORG", "TITLE", "ADR", "URL", "BDAY", "NOTE", "VERSION" }.Contains(Canonical(label)); }
 
         private static void ParseProperty(ContactRecord c, string line)
         {
