@@ -188,7 +188,6 @@ namespace VCardVcfViewer.Infrastructure
                     // budget, so bytes restarts at 1.
                     current.Append(' ');
                     bytes = 1;
-                    limit = 75;
                 }
                 current.Append(part);
                 bytes += partBytes;
